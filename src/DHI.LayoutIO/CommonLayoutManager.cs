@@ -4,6 +4,7 @@ namespace DHI.LayoutIO
 
   using System;
   using System.Collections.Generic;
+  using System.ComponentModel;
   using System.Drawing;
   using System.Text.RegularExpressions;
   using System.Xml;
@@ -146,10 +147,24 @@ namespace DHI.LayoutIO
 
     public void WriteToXml(XmlNode node)
     {
+      foreach (var propItem in _allLayoutItems)
+      {
+        var itemElement = node.OwnerDocument.CreateElement("Item");
+        itemElement.SetAttribute("name", propItem.Key);
+        _WriteToXml(itemElement, propItem.Value);
+        node.AppendChild(itemElement);
+      }
     }
 
     public void ReadFromXml(XmlNode node)
     {
+      _allLayoutItems.Clear();
+      foreach (XmlElement itemElement in node.SelectNodes("Item"))
+      {
+        var propValues = new Dictionary<string, object>();
+        _ReadFromXml(itemElement, propValues);
+        _allLayoutItems.Add(itemElement.GetAttribute("name"), propValues);
+      }
     }
 
     public void AddItemPropertyValuePair(string itemName, string propName, object propValue)
@@ -350,6 +365,86 @@ namespace DHI.LayoutIO
           }
         }
       }
+    }
+
+    private void _WriteToXml(XmlElement element, Dictionary<string, object> propValues)
+    {
+      foreach (var kp in propValues)
+      {
+        // DictionaryPfsNode values know only Pfs handles.
+        if (!(kp.Value is DictionaryPfsNode))
+        {
+          var propElement = element.OwnerDocument.CreateElement("Property");
+          propElement.SetAttribute("name", kp.Key);
+          _WriteValueToXml(propElement, kp.Value);
+          element.AppendChild(propElement);
+        }
+      }
+    }
+
+    private void _WriteValueToXml(XmlElement element, object value)
+    {
+      if (value == null)
+      {
+        return;
+      }
+
+      element.SetAttribute("type", value.GetType().AssemblyQualifiedName);
+      if (value is Dictionary<string, object>)
+      {
+        _WriteToXml(element, value as Dictionary<string, object>);
+      }
+      else if (value is Array)
+      {
+        foreach (object item in value as Array)
+        {
+          var itemElement = element.OwnerDocument.CreateElement("Value");
+          _WriteValueToXml(itemElement, item);
+          element.AppendChild(itemElement);
+        }
+      }
+      else
+      {
+        element.InnerText = TypeDescriptor.GetConverter(value).ConvertToInvariantString(value);
+      }
+    }
+
+    private void _ReadFromXml(XmlElement element, Dictionary<string, object> keyValueCollections)
+    {
+      foreach (XmlElement propElement in element.SelectNodes("Property"))
+      {
+        keyValueCollections[propElement.GetAttribute("name")] = _ReadValueFromXml(propElement);
+      }
+    }
+
+    private object _ReadValueFromXml(XmlElement element)
+    {
+      var typeName = element.GetAttribute("type");
+      if (string.IsNullOrEmpty(typeName))
+      {
+        return null;
+      }
+
+      var type = Type.GetType(typeName);
+      if (type == typeof(Dictionary<string, object>))
+      {
+        var subProValues = new Dictionary<string, object>();
+        _ReadFromXml(element, subProValues);
+        return subProValues;
+      }
+
+      if (type.IsArray)
+      {
+        var itemElements = element.SelectNodes("Value");
+        var array = Array.CreateInstance(type.GetElementType(), itemElements.Count);
+        for (int i = 0; i < itemElements.Count; i++)
+        {
+          array.SetValue(_ReadValueFromXml(itemElements[i] as XmlElement), i);
+        }
+        return array;
+      }
+
+      return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(element.InnerText);
     }
     #endregion
   }

@@ -169,7 +169,7 @@ namespace DHI.LayoutIO.PfsHelp
       }
       else if (type == typeof(uint))
       {
-        val = Convert.ToUInt32(PFS.pfsGetInt(pfsParam));
+        val = (uint)PFS.pfsGetInt(pfsParam);
       }
       else if (type == typeof(float))
       {
