@@ -235,7 +235,7 @@ namespace DHI.LayoutIO.Tests
       var root = pfsCreate();
       PfsAddTarget(root, "Params");
       PfsWriteKeyword(root, "Values", true, 5, 4000000000u, Shape.Bar, 0.25f, 3.0, "text", guid, created, Color.FromArgb(10, 20, 30), font);
-      PfsWriteKeyword(root, "Array", new[] { 1, 2 }, new object[] { false });
+      PfsWriteKeyword(root, "Array", new[] { 1, 2 }, new object[] { false, null });
       pfsWrite(root, _filePath);
       pfsClose(ref root);
 
@@ -253,7 +253,7 @@ namespace DHI.LayoutIO.Tests
       Assert.Equal(Color.FromArgb(10, 20, 30), PfsReadParam(target, "Values", 1, 10, Color.Empty));
       Assert.Equal(font, PfsReadParam<Font>(target, "Values", 1, 11, null));
       Assert.Equal(42, PfsReadParam(target, "Values", 1, 12, 42));
-      Assert.Equal(new object[] { 1, 2, false }, new[] { 1, 2, 3 }.Select(i => PfsReadParam(PfsGetParam(target, "Array", 1, i))));
+      Assert.Equal(new object[] { 1, 2, false, string.Empty }, new[] { 1, 2, 3, 4 }.Select(i => PfsReadParam(PfsGetParam(target, "Array", 1, i))));
       pfsClose(ref root);
     }
 
@@ -263,7 +263,7 @@ namespace DHI.LayoutIO.Tests
       var root = pfsCreate();
       PfsAddTarget(root, "Params");
       PfsWriteClob(root, "Values", 1, 4000000000u, 2.5, "a, b", true, new[] { Shape.Bar });
-      PfsWriteClob(root, false, 0.5f);
+      PfsWriteClob(root, false, 0.5f, null);
       PfsWriteClobFilename(root, "ClobFile", @"C:\data\b.txt");
       PfsWriteFilename(root, "Files", @"C:\data\in.dfs0");
       PfsWriteFilename(root, @"\\server\share\out.dfs0");
@@ -280,6 +280,7 @@ namespace DHI.LayoutIO.Tests
       Assert.True(PfsReadClob<bool>(clob));
       Assert.Equal(Shape.Bar, PfsReadClob<Shape>(clob));
       Assert.Equal(0.5f, PfsReadClob<float>(clob));
+      Assert.Equal(string.Empty, PfsReadClob<string>(clob));
       Assert.Equal(@"C:\data\b.txt", PfsReadClobFilename(PfsGetParam(target, "ClobFile", 1, 1)));
       Assert.Equal(@"\\server\share\out.dfs0", PfsReadFilename(target, "Files", 1, 2, string.Empty));
       Assert.True(IsFileName(PfsGetParam(target, "Files", 1, 1)));

@@ -263,9 +263,9 @@ namespace DHI.LayoutIO.PfsHelp
         {
           PFS.pfsAddDouble(pfsRoot, (double)par);
         }
-        else if (par is string)
+        else if (par == null || par is string)
         {
-          PFS.pfsAddString(pfsRoot, (string)par);
+          PFS.pfsAddString(pfsRoot, (string)par ?? string.Empty);
         }
         else if (par is DateTime)
         {
@@ -347,9 +347,9 @@ namespace DHI.LayoutIO.PfsHelp
         {
           PFS.pfsAddClobDouble(pfsRoot, (double)par);
         }
-        else if (par is string)
+        else if (par == null || par is string)
         {
-          PFS.pfsAddClobString(pfsRoot, (string)par);
+          PFS.pfsAddClobString(pfsRoot, (string)par ?? string.Empty);
         }
         else if (par is DateTime)
         {
