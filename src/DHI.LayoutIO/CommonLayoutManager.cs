@@ -302,22 +302,22 @@ namespace DHI.LayoutIO
             int noOfItems = PfsHelpFunctionCommon.PfsGetNoParam(keyNode);
             if (noOfItems > 0)
             {
-              var strParams = new object[noOfItems];
+              var paramValues = new object[noOfItems];
               for (int j = 0; j < noOfItems; j++)
               {
-                var strParam = PfsHelpFunctionCommon.PfsParamByNum(keyNode, j + 1);
-                if (strParam != IntPtr.Zero)
+                var pfsParam = PfsHelpFunctionCommon.PfsParamByNum(keyNode, j + 1);
+                if (pfsParam != IntPtr.Zero)
                 {
-                  if (PfsHelpFunctionCommon.IsFileName(strParam))
+                  if (PfsHelpFunctionCommon.IsFileName(pfsParam))
                   {
-                    strParams[j] = PfsHelpFunctionCommon.PfsReadFilename(pfsHandle, keyName, 1, j + 1, string.Empty);
+                    paramValues[j] = PfsHelpFunctionCommon.PfsReadFilename(pfsHandle, keyName, 1, j + 1, string.Empty);
                   }
                   else
                   {
-                    strParams[j] = PfsHelpFunctionCommon.PfsReadParam(strParam);
-                    if (strParams[j] != null && strParams[j] is string)
+                    paramValues[j] = PfsHelpFunctionCommon.PfsReadParam(pfsParam);
+                    if (paramValues[j] != null && paramValues[j] is string)
                     {
-                      string str = strParams[j] as string;
+                      string str = paramValues[j] as string;
                       Regex regColor = new Regex(@"^@Color@:.*");
                       Regex regFont = new Regex(@"^@Font@:.*");
                       Regex regDateTime = new Regex(@"^@DateTime@:.*");
@@ -326,20 +326,20 @@ namespace DHI.LayoutIO
                         int colorArgb;
                         if (int.TryParse(str.Remove(0, 8), out colorArgb))
                         {
-                          strParams[j] = PfsHelpFunctionCommon.ColorDictionary.ContainsKey(colorArgb) ? PfsHelpFunctionCommon.ColorDictionary[colorArgb] : Color.FromArgb(colorArgb);
+                          paramValues[j] = PfsHelpFunctionCommon.ColorDictionary.ContainsKey(colorArgb) ? PfsHelpFunctionCommon.ColorDictionary[colorArgb] : Color.FromArgb(colorArgb);
                         }
                       }
                       else if (regFont.IsMatch(str))
                       {
                         FontConverter converter = new FontConverter();
-                        strParams[j] = converter.ConvertFromString(str.Remove(0, 7)) as Font;
+                        paramValues[j] = converter.ConvertFromString(str.Remove(0, 7)) as Font;
                       }
                       else if (regDateTime.IsMatch(str))
                       {
                         DateTime dtVal;
                         if (DateTime.TryParse(str.Remove(0, 11), out dtVal))
                         {
-                          strParams[j] = dtVal;
+                          paramValues[j] = dtVal;
                         }
                       }
                     }
@@ -351,14 +351,14 @@ namespace DHI.LayoutIO
               {
                 if (!keyValueCollections.ContainsKey(keyName))
                 {
-                  keyValueCollections.Add(keyName, strParams);
+                  keyValueCollections.Add(keyName, paramValues);
                 }
               }
               else if (noOfItems > 0)
               {
                 if (!keyValueCollections.ContainsKey(keyName))
                 {
-                  keyValueCollections.Add(keyName, strParams[0]);
+                  keyValueCollections.Add(keyName, paramValues[0]);
                 }
               }
             }

@@ -290,9 +290,9 @@ namespace DHI.LayoutIO.PfsHelp
         }
         else if (par is Array)
         {
-          foreach (object j in par as Array)
+          foreach (object item in par as Array)
           {
-            PfsWriteParams(pfsRoot, j);
+            PfsWriteParams(pfsRoot, item);
           }
         }
         else
@@ -365,9 +365,9 @@ namespace DHI.LayoutIO.PfsHelp
         }
         else if (par is Array)
         {
-          foreach (object j in par as Array)
+          foreach (object item in par as Array)
           {
-            PfsWriteClob(pfsRoot, false, j);
+            PfsWriteClob(pfsRoot, false, item);
           }
         }
         else
