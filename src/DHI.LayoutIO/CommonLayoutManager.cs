@@ -212,7 +212,7 @@ namespace DHI.LayoutIO
           var propType = kp.Value.GetType();
           if (propType == typeof(DateTime))
           {
-            string valStr = string.Format("@DateTime@:{0}", (DateTime)kp.Value);
+            string valStr = string.Format("@DateTime@:{0}", kp.Value);
             PfsHelpFunctionCommon.PfsWriteKeyword(pfsHandle, kp.Key, valStr);
           }
           else if (propType == typeof(Color))
@@ -332,7 +332,7 @@ namespace DHI.LayoutIO
                       else if (regFont.IsMatch(str))
                       {
                         FontConverter converter = new FontConverter();
-                        paramValues[j] = converter.ConvertFromString(str.Remove(0, 7)) as Font;
+                        paramValues[j] = converter.ConvertFromString(str.Remove(0, 7));
                       }
                       else if (regDateTime.IsMatch(str))
                       {

@@ -139,8 +139,7 @@ namespace DHI.LayoutIO
       string typeName = PfsHelpFunctionCommon.PfsReadParam(pfsHandle, "dictionary_pfs_node", 1, 1, string.Empty);
       string readMethod = PfsHelpFunctionCommon.PfsReadParam(pfsHandle, "dictionary_pfs_node", 1, 2, string.Empty);
       string writeMethod = PfsHelpFunctionCommon.PfsReadParam(pfsHandle, "dictionary_pfs_node", 1, 3, string.Empty);
-      var node = new DictionaryPfsNode(typeName, readMethod, writeMethod);
-      return node;
+      return new DictionaryPfsNode(typeName, readMethod, writeMethod);
     }
 
     #endregion

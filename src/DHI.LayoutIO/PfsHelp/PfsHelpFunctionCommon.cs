@@ -198,7 +198,7 @@ namespace DHI.LayoutIO.PfsHelp
       else if (type == typeof(Font))
       {
         var converter = new FontConverter();
-        val = converter.ConvertFromString(PFS.pfsGetString(pfsParam)) as Font;
+        val = converter.ConvertFromString(PFS.pfsGetString(pfsParam));
       }
       else
       {
