@@ -15,7 +15,7 @@ namespace DHI.LayoutIO
 
   public class CommonLayoutManager
   {
-    #region Fileds
+    #region Fields
 
     private Dictionary<string, Dictionary<string, object>> _allLayoutItems = new Dictionary<string, Dictionary<string, object>>();
 

@@ -14,7 +14,7 @@ namespace DHI.LayoutIO
   /// </summary>
   public class DictionaryPfsNode
   {
-    #region Fileds
+    #region Fields
 
     /// <summary>
     /// Instance of the object need to be saved and loaded in the Pfs file.
@@ -33,7 +33,7 @@ namespace DHI.LayoutIO
 
     #endregion
 
-    #region Construcator
+    #region Constructors
 
     /// <summary>
     /// This constructor is used to create the object need stored in the Pfs file.
